@@ -35,13 +35,13 @@ namespace LiveEntranceDownloader
         {
             Uri uri;
             return mirror != null && Uri.TryCreate(mirror.url, UriKind.Absolute, out uri) &&
-                uri.Scheme == "https" && uri.Host == "downloads.example" && uri.Port == 18443;
+                uri.Scheme == "https" && uri.Host == "download.site.example" && uri.Port == 18443;
         }
         public static bool IsSdwan(Mirror mirror)
         {
             Uri uri;
             return mirror != null && Uri.TryCreate(mirror.url, UriKind.Absolute, out uri) &&
-                uri.Scheme == "https" && uri.Host == "relay.example" && uri.Port == 443;
+                uri.Scheme == "https" && uri.Host == "share.example" && uri.Port == 443;
         }
 
         /// <summary>

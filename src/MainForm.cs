@@ -547,7 +547,7 @@ namespace LiveEntranceDownloader {
         /// <summary>
         /// Units of 1024: 1536 bytes gives "2 KB", 1610612736 bytes gives "1.50 GB".
         /// </summary>
-        static string FormatBytes(long bytes) { if (bytes >= 1024L*1024*1024) return (bytes / 1024.0 / 1024 / 1024).ToString("0.00") + " GB"; if (bytes >= 1024L*1024) return (bytes / 1024.0 / 1024).ToString("0.0") + " MB"; return (bytes / 1024.0).ToString("0") + " KB"; }
+        internal static string FormatBytes(long bytes) { if (bytes >= 1024L*1024*1024) return (bytes / 1024.0 / 1024 / 1024).ToString("0.00") + " GB"; if (bytes >= 1024L*1024) return (bytes / 1024.0 / 1024).ToString("0.0") + " MB"; return (bytes / 1024.0).ToString("0") + " KB"; }
         /// <summary>
         /// Minutes and seconds round up: 90 s gives "2 分鐘", 5400 s gives "1.5 小時".
         /// </summary>
