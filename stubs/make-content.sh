@@ -8,7 +8,9 @@ here=$(cd "$(dirname "$0")" && pwd)
 certs=$here/certs content=$here/content
 if [ ! -f "$certs/site.pfx" ]; then
   mkdir -p "$certs" && cd "$certs"
-  openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/CN=Stand-in download site CA" 2>/dev/null
+  # Each CA gets its own name: Mono's trust store keeps certificates by subject, so a new CA under an
+  # old CA's name would not be trusted.
+  openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/CN=Stand-in download site CA $(date +%s%N)" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -keyout site.key -out site.csr -subj "/CN=site.example" 2>/dev/null
   printf 'subjectAltName=%s\n' "DNS:site.example,DNS:live-entrance-site.mirror.example,DNS:download.site.example,DNS:share.example,DNS:region.example,IP:203.0.113.20,DNS:203.0.113.20" > site.ext
   openssl x509 -req -in site.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out site.crt -days 3650 -extfile site.ext 2>/dev/null
