@@ -542,8 +542,9 @@ namespace LiveEntranceDownloader {
         }
         /// <summary>
         /// Posted so Close runs after the current finally has finished and busy is already false.
+        /// OnClosing disabled the form, and Mono ignores Close on a disabled form, so it is enabled again.
         /// </summary>
-        void FinishClose() { if (closeRequested) BeginInvoke(new Action(Close)); }
+        void FinishClose() { if (closeRequested) BeginInvoke(new Action(delegate { Enabled = true; Close(); })); }
         /// <summary>
         /// Units of 1024: 1536 bytes gives "2 KB", 1610612736 bytes gives "1.50 GB".
         /// </summary>

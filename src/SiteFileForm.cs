@@ -222,6 +222,9 @@ namespace LiveEntranceDownloader {
             e.Cancel = true; closeRequested = true; Enabled = false;
             if (cancellation != null) cancellation.Cancel();
         }
-        void FinishClose() { if (closeRequested) BeginInvoke(new Action(Close)); }
+        /// <summary>
+        /// Enabled again first: Mono ignores Close on a disabled form.
+        /// </summary>
+        void FinishClose() { if (closeRequested) BeginInvoke(new Action(delegate { Enabled = true; Close(); })); }
     }
 }
