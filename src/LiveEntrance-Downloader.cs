@@ -116,7 +116,7 @@ namespace LiveEntranceDownloader {
 
         private sealed class Source { internal Mirror Mirror; internal Uri Uri; internal int Failures; }
         private sealed class Transfer {
-            internal Release Release; internal string Target, Parts, Partial, Identity; internal bool Spread; internal CancellationToken Token;
+            internal Release Release; internal string Parts, Partial, Identity; internal bool Spread; internal CancellationToken Token;
             internal SegmentIndex Index; internal long[] Saved; internal long Received, Fetched; internal int Current, Cursor, Next;
             internal readonly List<Source> Alive = new List<Source>(); internal readonly List<string> Reasons = new List<string>();
             internal readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
@@ -141,7 +141,7 @@ namespace LiveEntranceDownloader {
         private string Run(Release release, string directory, List<Mirror> mirrors, int slots, bool spread, CancellationToken token) {
             Directory.CreateDirectory(directory);
             string target = Path.Combine(directory, release.fileName);
-            var t = new Transfer { Release = release, Target = target, Parts = target + ".parts", Partial = target + ".partial", Spread = spread, Token = token,
+            var t = new Transfer { Release = release, Parts = target + ".parts", Partial = target + ".partial", Spread = spread, Token = token,
                 Identity = release.fileName + "|" + release.size + "|" + release.sha256.ToLowerInvariant() };
             foreach (Mirror m in mirrors) if (!t.Alive.Any(s => s.Mirror.url == m.url)) t.Alive.Add(new Source { Mirror = m, Uri = new Uri(m.url) });
             // A file that an earlier run already verified is not fetched again.
