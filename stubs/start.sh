@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts the downloader against the stand-in site under Xvfb: makes the certificates and content if
 # needed, starts the stand-in as the proxy (options after the command go to it, such as
-# --country CN, --rate 300000, --fail-host 203.0.113.10, --drop 1, --no-range), puts the Notepad and
-# opener stand-ins on PATH, and stops the stand-in when the window closes.
+# --country CN, --rate 300000, --fail-host 203.0.113.10, --drop 1, --no-range), puts the Notepad
+# stand-in on PATH, and stops the stand-in when the window closes.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 bash "$top/stubs/make-content.sh"
