@@ -199,20 +199,26 @@ namespace LiveEntranceDownloader {
         private static Manifest FetchEndpoint(Uri uri, CancellationToken token, Func<Uri, CancellationToken, DownloadResponse> transport) {
             using (DownloadResponse response = transport(uri, token)) {
                 if (response.Status != 200) throw new IOException("版本清單暫時無法取得（HTTP " + response.Status + "）。");
-                using (MemoryStream memory = new MemoryStream()) {
-                    byte[] buffer = new byte[8192]; int count;
-                    while ((count = response.Body.Read(buffer, 0, buffer.Length)) > 0) {
-                        token.ThrowIfCancellationRequested();
-                        // Checked before writing, so the buffer never exceeds 512 KiB: 520,000
-                        // bytes held plus an 8192-byte read is 528,192, which fails.
-                        if (memory.Length + count > 512 * 1024) throw new InvalidDataException("版本清單過大。");
-                        memory.Write(buffer, 0, count);
-                    }
-                    Manifest manifest = Parse(Encoding.UTF8.GetString(memory.ToArray()));
-                    // Parse accepts schemas 1 to 3, but a fetched manifest must be schema 3.
-                    if (manifest.schema != 3) throw new InvalidDataException("安裝檔與資料包版本清單需要 schema 3。");
-                    return manifest;
+                Manifest manifest = Parse(ReadText(response.Body, token, "版本清單過大。"));
+                // Parse accepts schemas 1 to 3, but a fetched manifest must be schema 3.
+                if (manifest.schema != 3) throw new InvalidDataException("安裝檔與資料包版本清單需要 schema 3。");
+                return manifest;
+            }
+        }
+        /// <summary>
+        /// A reply body as UTF-8, at most 512 KiB; also reads the site's file list.
+        /// </summary>
+        internal static string ReadText(Stream body, CancellationToken token, string tooLarge) {
+            using (MemoryStream memory = new MemoryStream()) {
+                byte[] buffer = new byte[8192]; int count;
+                while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
+                    token.ThrowIfCancellationRequested();
+                    // Checked before writing, so the buffer never exceeds 512 KiB: 520,000
+                    // bytes held plus an 8192-byte read is 528,192, which fails.
+                    if (memory.Length + count > 512 * 1024) throw new InvalidDataException(tooLarge);
+                    memory.Write(buffer, 0, count);
                 }
+                return Encoding.UTF8.GetString(memory.ToArray());
             }
         }
         public static Manifest Parse(string json) {

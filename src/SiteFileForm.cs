@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -120,15 +119,7 @@ namespace LiveEntranceDownloader {
         internal static IList<SiteFileTask> FetchFileList(CancellationToken token) {
             using (DownloadResponse response = HttpTransport.Open(new Uri(FileListUrl), 0, null, token, false)) {
                 if (response.Status != 200) throw new IOException("檔案清單暫時無法取得（HTTP " + response.Status + "）。");
-                using (var memory = new MemoryStream()) {
-                    byte[] buffer = new byte[8192]; int count;
-                    while ((count = response.Body.Read(buffer, 0, buffer.Length)) > 0) {
-                        token.ThrowIfCancellationRequested();
-                        if (memory.Length + count > 512 * 1024) throw new InvalidDataException("檔案清單過大。");
-                        memory.Write(buffer, 0, count);
-                    }
-                    return ParseFileList(Encoding.UTF8.GetString(memory.ToArray()));
-                }
+                return ParseFileList(ManifestClient.ReadText(response.Body, token, "檔案清單過大。"));
             }
         }
 
