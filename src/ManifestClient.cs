@@ -211,13 +211,18 @@ namespace LiveEntranceDownloader {
         internal static string ReadText(Stream body, CancellationToken token, string tooLarge) {
             using (MemoryStream memory = new MemoryStream()) {
                 byte[] buffer = new byte[8192]; int count;
-                while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
-                    token.ThrowIfCancellationRequested();
-                    // Checked before writing, so the buffer never exceeds 512 KiB: 520,000
-                    // bytes held plus an 8192-byte read is 528,192, which fails.
-                    if (memory.Length + count > 512 * 1024) throw new InvalidDataException(tooLarge);
-                    memory.Write(buffer, 0, count);
-                }
+                // A body read that times out or is aborted throws WebException, which is no
+                // IOException: it becomes one (or the cancellation that aborted it), so the caller
+                // passes to its next source.
+                try {
+                    while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
+                        token.ThrowIfCancellationRequested();
+                        // Checked before writing, so the buffer never exceeds 512 KiB: 520,000
+                        // bytes held plus an 8192-byte read is 528,192, which fails.
+                        if (memory.Length + count > 512 * 1024) throw new InvalidDataException(tooLarge);
+                        memory.Write(buffer, 0, count);
+                    }
+                } catch (WebException error) { token.ThrowIfCancellationRequested(); throw new IOException("讀取中斷。", error); }
                 return Encoding.UTF8.GetString(memory.ToArray());
             }
         }

@@ -20,6 +20,16 @@ namespace LiveEntranceDownloader.Tests {
         }
 
         [Fact]
+        public void AManifestReplyThatStallsPastTheReadTimeoutGivesWayToTheBackup() {
+            using (var site = new Site()) {
+                site.Server.StallingHosts.Add("site.example");
+                // The international node's deadline of 9 s outlasts the 5 s read timeout.
+                Manifest manifest = ManifestClient.Fetch(site.Deadline.Token, (uri, token) => HttpTransport.Open(uri, 0, null, token, true), 9000);
+                Assert.Equal("1.0.0", manifest.releases.First().version);
+            }
+        }
+
+        [Fact]
         public void TheLogAppendsOneLinePerEventAndDescribesInnerErrors() {
             string described = DownloadDiagnosticLog.Describe(new IOException("外層", new InvalidDataException("內層")));
             Assert.Equal("IOException: 外層 <- InvalidDataException: 內層", described);
