@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -258,7 +259,7 @@ namespace LiveEntranceDownloader {
                 mirror.Items.Add(new Choice("auto", "自動（依地區）"));
                 if (NodeRegistry.HasNodes(selected)) {
                     // OrderBy is stable, so mirrors with equal priority keep their manifest order.
-                    foreach (Mirror mirrorOption in System.Linq.Enumerable.OrderBy(selected.mirrors, delegate (Mirror m) { return m.priority; })) mirror.Items.Add(new Choice("node:" + mirrorOption.nodeId, "手動：" + mirrorOption.label));
+                    foreach (Mirror mirrorOption in selected.mirrors.OrderBy(m => m.priority)) mirror.Items.Add(new Choice("node:" + mirrorOption.nodeId, "手動：" + mirrorOption.label));
                     // When the release lists nodes, an old plain route id such as "shanghai" is
                     // looked up as "node:shanghai".
                     if (previous != "auto" && !previous.StartsWith("node:", StringComparison.Ordinal)) previous = "node:" + previous;
@@ -290,9 +291,9 @@ namespace LiveEntranceDownloader {
             }
             if (allSources.Checked) {
                 // Sources are counted by distinct URL, so mirrors that share a URL count once.
-                int followers = route == null ? 0 : System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(route.Release.mirrors, delegate (Mirror m) { return m.url; }), StringComparer.Ordinal));
+                int followers = route == null ? 0 : route.Release.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
                 Release payloadRoute = selected == null ? null : ManifestClient.PayloadRelease(selected);
-                int payloadSources = payloadRoute == null ? 0 : System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(payloadRoute.mirrors, delegate (Mirror m) { return m.url; }), StringComparer.Ordinal));
+                int payloadSources = payloadRoute == null ? 0 : payloadRoute.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
                 // Total parallelism is max(connections, sources) capped at 8. With 4 connections
                 // and 6 sources it is 6; with 12 sources it is 8.
                 routeStatus.Text = "所有線路同時下載  ·  " + followers + " 個來源  ·  總並行最多 " + Math.Min(8, Math.Max(ConnectionCount, followers)) + " 條\r\n各來源依序分工下載分段；超過並行上限時輪替使用，保留續傳進度。";
@@ -314,7 +315,7 @@ namespace LiveEntranceDownloader {
             // Assumes both lists always have a selection, which the constructor sets up.
             string selectedChannel = ((Choice)channel.SelectedItem).Id;
             string selectedKind = ((Choice)kind.SelectedItem).Id;
-            selected = manifest == null ? null : System.Linq.Enumerable.FirstOrDefault(manifest.releases, delegate (Release r) { return r.channel == selectedChannel && r.packageKind == selectedKind; });
+            selected = manifest == null ? null : manifest.releases.FirstOrDefault(r => r.channel == selectedChannel && r.packageKind == selectedKind);
             RebuildRouteChoices();
             releaseLabel.Text = manifest == null ? (manifestLoading ? "正在讀取版本清單…" : manifestError != null ? "無法讀取版本清單" : "等待讀取版本清單") : selected == null ? "此通道目前尚未提供這種安裝包" : "v" + selected.version + "   ·   " + FormatBytes(ManifestClient.TotalDownloadSize(selected)) + (selected.payload == null ? "" : "（完整下載）");
             note.Text = manifest == null ? (manifestError != null ? "請按「重新讀取版本」，或按「開啟紀錄」查看原因。" : "取得版本清單後即可選擇安裝包。") : selectedKind == "lite" ? "輕量包僅供已有相容完整資源庫的電腦更新。首次安裝請選主程式安裝包。" : selected != null && selected.payload != null ? "包含安裝程式與完整素材；兩者都下載並校驗後才能安裝，安裝時使用本機檔案。" : selectedChannel == "beta" ? "Beta 版本供測試使用，可能與正式版功能不同。" : "安裝主程式後即可啟動。需要內建動畫時，再從程式內下載資源包。";
