@@ -31,13 +31,13 @@ namespace LiveEntranceDownloader {
                 throw new InvalidDataException("版本清單重新導向到未允許的網址。");
         }
 
-        internal static DownloadResponse Open(Uri initial, long offset, string etag, System.Threading.CancellationToken token, bool manifest) {
+        internal static DownloadResponse Open(Uri initial, long offset, string etag, CancellationToken token, bool manifest) {
             return OpenCore(initial, offset, null, etag, token, manifest, false, null);
         }
-        internal static DownloadResponse OpenRange(Uri initial, long first, long last, string etag, System.Threading.CancellationToken token) {
+        internal static DownloadResponse OpenRange(Uri initial, long first, long last, string etag, CancellationToken token) {
             return OpenCore(initial, first, last, etag, token, false, false, null);
         }
-        internal static DownloadResponse OpenDirectInternationalManifest(Uri uri, System.Threading.CancellationToken token) {
+        internal static DownloadResponse OpenDirectInternationalManifest(Uri uri, CancellationToken token) {
             if (uri == null || uri.OriginalString != ManifestClient.InternationalManifestUrl) throw new InvalidDataException("直連僅允許國際節點版本清單。");
             return OpenCore(uri, 0, null, null, token, true, true, null);
         }
@@ -46,7 +46,7 @@ namespace LiveEntranceDownloader {
             request.Proxy = null;
         }
 
-        internal static DownloadResponse OpenCore(Uri initial, long offset, long? last, string etag, System.Threading.CancellationToken token, bool manifest, bool directInternationalManifest, Func<Uri,bool> approvedFileUrl = null) {
+        internal static DownloadResponse OpenCore(Uri initial, long offset, long? last, string etag, CancellationToken token, bool manifest, bool directInternationalManifest, Func<Uri,bool> approvedFileUrl = null) {
             if (manifest && !ManifestClient.IsManifestEndpoint(initial)) throw new InvalidDataException("版本清單網址不受信任。");
             Uri current = initial;
             // Attempts 0 through 5 allow the initial request plus five redirects. A sixth redirect
@@ -78,7 +78,7 @@ namespace LiveEntranceDownloader {
                 if ((last.HasValue || offset > 0) && !string.IsNullOrEmpty(etag)) request.Headers[HttpRequestHeader.IfRange] = etag;
                 // The registration aborts the request on cancellation. Every path disposes it
                 // except the returned DownloadResponse, which takes ownership of it.
-                var registration = token.Register(new Action(request.Abort));
+                var registration = token.Register(request.Abort);
                 // A WebException that still carries a response, such as a 3xx or 4xx status, is
                 // handled like a normal reply. Only a missing response counts as a connection
                 // failure.

@@ -161,7 +161,7 @@ namespace LiveEntranceDownloader {
             // One busy flag per attempt index: a task that outlived its deadline clears it only in
             // its own finally, so until that task ends, this source is skipped rather than given a
             // second concurrent request.
-            if (System.Threading.Interlocked.CompareExchange(ref ManifestClient.activeEndpoints[index], 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref ManifestClient.activeEndpoints[index], 1, 0) != 0)
                 throw new IOException("上一個連線仍在結束，已略過此來源；若一直不恢復，請關閉後重新開啟下載器。");
             CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
             deadline.CancelAfter(milliseconds);
@@ -174,12 +174,12 @@ namespace LiveEntranceDownloader {
                         // already have returned on timeout while the transport still holds this
                         // token.
                         deadline.Dispose();
-                        System.Threading.Interlocked.Exchange(ref ManifestClient.activeEndpoints[index], 0);
+                        Interlocked.Exchange(ref ManifestClient.activeEndpoints[index], 0);
                     }
                 });
             } catch {
                 deadline.Dispose();
-                System.Threading.Interlocked.Exchange(ref ManifestClient.activeEndpoints[index], 0);
+                Interlocked.Exchange(ref ManifestClient.activeEndpoints[index], 0);
                 throw;
             }
             // Reads the exception of a task abandoned after a timeout, so it is observed even
