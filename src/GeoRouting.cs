@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
 using System.Linq;
 
 namespace LiveEntranceDownloader

@@ -5,13 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LiveEntranceDownloader {
     internal static class HttpTransport {
