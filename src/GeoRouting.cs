@@ -186,7 +186,7 @@ namespace LiveEntranceDownloader
         /// A fresh Downloader per file. Detaching in finally keeps this file's label and offset off
         /// a later download if the factory returns the same instance.
         /// </summary>
-        private string DownloadOne(DownloadPlan plan, string directory, int count, bool allSources,
+        private string DownloadOne(DownloadPlan plan, string directory, int parallelCount, bool allSources,
             CancellationToken token, long completed, long total, string label)
         {
             Downloader downloader = create();
@@ -207,8 +207,8 @@ namespace LiveEntranceDownloader
             downloader.Progress += forward;
             try
             {
-                return allSources ? downloader.DownloadAllSources(plan.Release, directory, count, token) :
-                    downloader.Download(plan.Release, directory, plan.MirrorIndex, token, count);
+                return allSources ? downloader.DownloadAllSources(plan.Release, directory, parallelCount, token) :
+                    downloader.Download(plan.Release, directory, plan.MirrorIndex, token, parallelCount);
             }
             finally { downloader.Progress -= forward; }
         }

@@ -291,15 +291,15 @@ namespace LiveEntranceDownloader {
             }
             if (allSources.Checked) {
                 // Sources are counted by distinct URL, so mirrors that share a URL count once.
-                int followers = route == null ? 0 : route.Release.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
-                Release payloadRoute = selected == null ? null : ManifestClient.PayloadRelease(selected);
-                int payloadSources = payloadRoute == null ? 0 : payloadRoute.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
+                int installerSources = route == null ? 0 : route.Release.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
+                Release payloadRelease = selected == null ? null : ManifestClient.PayloadRelease(selected);
+                int payloadSources = payloadRelease == null ? 0 : payloadRelease.mirrors.Select(m => m.url).Distinct(StringComparer.Ordinal).Count();
                 // Total parallelism is max(connections, sources) capped at 8. With 4 connections
                 // and 6 sources it is 6; with 12 sources it is 8.
-                routeStatus.Text = "所有線路同時下載  ·  " + followers + " 個來源  ·  總並行最多 " + Math.Min(8, Math.Max(ConnectionCount, followers)) + " 條\r\n各來源依序分工下載分段；超過並行上限時輪替使用，保留續傳進度。";
+                routeStatus.Text = "所有線路同時下載  ·  " + installerSources + " 個來源  ·  總並行最多 " + Math.Min(8, Math.Max(ConnectionCount, installerSources)) + " 條\r\n各來源依序分工下載分段；超過並行上限時輪替使用，保留續傳進度。";
                 // When a payload exists, this text replaces the line above and counts installer
                 // and payload sources separately.
-                if (payloadRoute != null) routeStatus.Text = "所有線路同時下載  ·  安裝程式 " + followers + " 源／素材 " + payloadSources + " 源\r\n每個檔案最多 " + Math.Min(8, Math.Max(ConnectionCount, Math.Max(followers, payloadSources))) + " 條並行，保留續傳進度。";
+                if (payloadRelease != null) routeStatus.Text = "所有線路同時下載  ·  安裝程式 " + installerSources + " 源／素材 " + payloadSources + " 源\r\n每個檔案最多 " + Math.Min(8, Math.Max(ConnectionCount, Math.Max(installerSources, payloadSources))) + " 條並行，保留續傳進度。";
             }
             // Runs last so the missing-route notice wins over every summary above.
             if (selected != null && route == null) routeStatus.Text = "這個版本尚未提供所選線路，請改選自動或其他線路。";

@@ -105,12 +105,12 @@ namespace LiveEntranceDownloader
                             // received.
                             if (response.StatusCode != HttpStatusCode.OK || response.ContentLength > 4096)
                                 return RegionInfo.Unknown();
-                            using (Stream response_stream = response.GetResponseStream())
+                            using (Stream stream = response.GetResponseStream())
                             using (MemoryStream body = new MemoryStream())
                             {
                                 byte[] buffer = new byte[1024];
                                 int read;
-                                while ((read = response_stream.Read(buffer, 0, buffer.Length)) > 0)
+                                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                                 {
                                     attempt.Token.ThrowIfCancellationRequested();
                                     // Stops before the body passes 4096 bytes, matching Parse's
